@@ -757,6 +757,9 @@ public class Manager : MonoBehaviour
 
 	private void CheckCollisioAndLimits()
 	{
+		if (debugLevel)
+			return;
+
 		foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => !g.isFixed && g.isActive))
 		{
 			foreach (Mass attractors in GetComponentsInChildren<Mass>().Where(g => g.isFixed && g.isActive))
