@@ -91,10 +91,8 @@ namespace UnityEngine
 		public static GameObject Instantiate(GameObject original, Transform parent)
 		{
 			var copy = new GameObject(original.name) { active = original.active };
-			Transform originalParent = original.transform.parent;
 			copy.transform.parent = parent;
-			copy.transform.position = (parent == null ? Vector3.zero : parent.position)
-				+ original.transform.position - (originalParent == null ? Vector3.zero : originalParent.position);
+			copy.transform.position = original.transform.position - (original.transform.parent?.position ?? Vector3.zero) + (parent?.position ?? Vector3.zero);
 			foreach (Component component in original.components)
 			{
 				var clone = (Component)component.MemberwiseClone();
@@ -299,7 +297,8 @@ namespace UnityEngine
 		public static void Frame(Action input = null)
 		{
 			Time.time += Time.deltaTime;
-			for (var fresh = Behaviours().Where(started.Add).ToList(); fresh.Count > 0; fresh = Behaviours().Where(started.Add).ToList())
+			List<MonoBehaviour> fresh;
+			while ((fresh = Behaviours().Where(started.Add).ToList()).Count > 0)
 				fresh.ForEach(b => b.Call("Start"));
 			input?.Invoke();
 			Behaviours().ForEach(b => b.Call("Update"));
