@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -12,7 +13,7 @@ public static class Program
 	const string Usage = "usage: example LEVEL (1-35) [X,Y | wait=SECONDS | trail | restart | exit | FIELD=VALUE] ...";
 
 	public static Manager manager;
-	static readonly Dictionary<string, object> inspector = new Dictionary<string, object>();
+	static readonly Dictionary<FieldInfo, object> inspector = new Dictionary<FieldInfo, object>();
 
 	public static int Main(string[] args)
 	{
@@ -71,7 +72,7 @@ public static class Program
 			return null;
 		try
 		{
-			inspector[pair[0]] = Convert.ChangeType(pair[1], field.FieldType, CultureInfo.InvariantCulture);
+			inspector[field] = Convert.ChangeType(pair[1], field.FieldType, CultureInfo.InvariantCulture);
 		}
 		catch (SystemException)
 		{
@@ -163,6 +164,6 @@ public static class Program
 		manager.planetPrefab.AddComponent<TrailRenderer>();
 
 		foreach (var field in inspector)
-			typeof(Manager).GetField(field.Key).SetValue(manager, field.Value);
+			field.Key.SetValue(manager, field.Value);
 	}
 }
