@@ -925,7 +925,7 @@ public class Manager : MonoBehaviour
 				{
 					Vector2 pos2 = attractors.gameObject.transform.position;
 					if (attractors.isRotating)
-						pos2 = Common.RotateAround(pos2, pos2, Vector3.forward, rotationSpeed * Time.deltaTime);
+						pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * deltaEnvolon * i);
 					float factor2 = attractors.attractiveForce;
 
 					// Find the diretion vector between the masses
@@ -1003,7 +1003,7 @@ public class Manager : MonoBehaviour
 					{
 						Vector2 pos2 = attractors.gameObject.transform.position;
 						if (attractors.isRotating)
-							pos2 = Common.RotateAround(pos2, pos2, Vector3.forward, rotationSpeed * Time.deltaTime);
+							pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * deltaEnvolon * i);
 						float factor2 = attractors.attractiveForce;
 
 						// Find the diretion vector between the masses
@@ -1036,8 +1036,8 @@ public class Manager : MonoBehaviour
 
 				infiniteMass1String[i] = infiniteMass1String[i - 1] + new Vector3(dsx, dsy, 0);
 
-				v0x = v1x * limitedForcesMass.inertia;
-				v0y = v1y * limitedForcesMass.inertia;
+				v0x = v1x * infiniteForcesMass.inertia;
+				v0y = v1y * infiniteForcesMass.inertia;
 			}
 			#endregion
 

@@ -224,7 +224,10 @@ public class GameTests
 	[Fact]
 	public void PathPreviewFollowsBothPlanets()
 	{
+		// Level 30 turns its bodies; only the first planet is damped.
 		Run("30", "simulateCinematics=true", "wait=0.1");
+		Planet(0).inertia = 0.99f;
+		Frames(1);
 
 		foreach (var (line, planet) in new[] { (Program.manager.lineRenderer1, Planet(0)), (Program.manager.lineRenderer2, Planet(1)) })
 		{
@@ -235,6 +238,11 @@ public class GameTests
 			Assert.Equal(planet.v0x * 0.04f, step.x, 2);
 			Assert.Equal(planet.v0y * 0.04f, step.y, 2);
 		}
+
+		// 0.8 s on, the second planet is where its line said, the bodies having turned meanwhile.
+		Vector3 predicted = Program.manager.lineRenderer2.GetPosition(20);
+		Frames(40);
+		Assert.InRange((Planet(1).transform.position - predicted).magnitude, 0, 0.005f);
 	}
 
 	[Fact]
