@@ -600,7 +600,7 @@ public class Manager : MonoBehaviour
 				if (diff == Vector3.zero)
 					diff = new Vector3(.1f, .1f, 0);
 
-				sender.UpdateStartPositon(sender.transform.position + diff);
+				sender.UpdateStartPosition(sender.transform.position + diff);
 				distance = ((Vector2)sender.transform.position - (Vector2)attractors.transform.position).magnitude;
 			}
 		}
@@ -621,7 +621,7 @@ public class Manager : MonoBehaviour
 	{
 		AdMobManager.HideBanner();
 
-		hasLose = true;
+		hasLost = true;
 	}
 
 	void Win()
@@ -734,12 +734,12 @@ public class Manager : MonoBehaviour
 
 		if (!levelDone)
 		{
-			CheckCollisioAndLimits();
+			CheckCollisionAndLimits();
 		}
 
 		// levelDone is set here, so forces and limit checks stop while the camera keeps shaking
 		// every frame.
-		if (hasLose)
+		if (hasLost)
 		{
 			levelDone = true;
 
@@ -755,7 +755,7 @@ public class Manager : MonoBehaviour
 		}
 	}
 
-	private void CheckCollisioAndLimits()
+	private void CheckCollisionAndLimits()
 	{
 		if (debugLevel)
 			return;
@@ -792,7 +792,7 @@ public class Manager : MonoBehaviour
 		}
 	}
 	private bool restartRequested = false;
-	private bool hasLose = false;
+	private bool hasLost = false;
 	/// <summary>
 	/// Only active fixed bodies act on active planets. Planets do not pull on each other, and
 	/// inactive palette items exert nothing until they are placed.
@@ -822,7 +822,7 @@ public class Manager : MonoBehaviour
 				Vector2 pos2 = attractors.gameObject.transform.position;
 				float factor2 = attractors.attractiveForce;
 
-				// Find the diretion vector between the masses
+				// Find the direction vector between the masses
 				Vector2 dir = pos2 - pos1;
 
 				// Calculate length of vector (i.e. the distance between mass and pa)
@@ -909,7 +909,7 @@ public class Manager : MonoBehaviour
 
 		for (int i = 1; i < limit; i++)
 		{
-			#region Calculates the prediiction
+			#region Calculates the prediction
 			#region Masses
 			foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => !g.isFixed && g.isActive))
 			{
@@ -928,7 +928,7 @@ public class Manager : MonoBehaviour
 						pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * deltaEnvolon * i);
 					float factor2 = attractors.attractiveForce;
 
-					// Find the diretion vector between the masses
+					// Find the direction vector between the masses
 					Vector2 dir = pos2 - pos1;
 
 					// Calculate length of vector (i.e. the distance between mass and pa)
@@ -989,7 +989,7 @@ public class Manager : MonoBehaviour
 
 			for (int i = 1; i < limit; i++)
 			{
-				#region Calculates the prediiction
+				#region Calculates the prediction
 				#region Masses
 				foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => !g.isFixed && g.isActive))
 				{
@@ -1006,7 +1006,7 @@ public class Manager : MonoBehaviour
 							pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * deltaEnvolon * i);
 						float factor2 = attractors.attractiveForce;
 
-						// Find the diretion vector between the masses
+						// Find the direction vector between the masses
 						Vector2 dir = pos2 - pos1;
 
 						// Calculate length of vector (i.e. the distance between mass and pa)

@@ -55,7 +55,7 @@ public class Mass : MonoBehaviour
 		v0y = v1y * inertia;
 	}
 
-	public void UpdateStartPositon(Vector3 position)
+	public void UpdateStartPosition(Vector3 position)
 	{
 		transform.position = position;
 	}
