@@ -491,10 +491,10 @@ public class Manager : MonoBehaviour
 
 	private void LoadPlanetAndAttractor(Vector3 position, float v0x, float v0y, int numberOfAttractor, int numberOfRepulsor)
 	{
-		GameObject toAdd2 = Instantiate(planetPrefab, position, Quaternion.identity, gameObject.transform);
-		Mass mass2 = toAdd2.GetComponentInChildren<Mass>();
-		mass2.v0x = v0x;
-		mass2.v0y = v0y;
+		GameObject planet = Instantiate(planetPrefab, position, Quaternion.identity, gameObject.transform);
+		Mass mass = planet.GetComponentInChildren<Mass>();
+		mass.v0x = v0x;
+		mass.v0y = v0y;
 		// These assignments overwrite the counts rather than add to them.
 		this.numberOfAttractor = numberOfAttractor;
 		this.numberOfRepulsor = numberOfRepulsor;
@@ -508,8 +508,8 @@ public class Manager : MonoBehaviour
 
 		foreach (Vector3 vec in attractors)
 		{
-			var toAdd1 = Instantiate(attractorPrefab, vec, Quaternion.identity, gameObject.transform);
-			toAdd1.GetComponentInChildren<Mass>().rotationSpeed = rotationSpeed;
+			var attractor = Instantiate(attractorPrefab, vec, Quaternion.identity, gameObject.transform);
+			attractor.GetComponentInChildren<Mass>().rotationSpeed = rotationSpeed;
 		}
 	}
 
@@ -519,8 +519,8 @@ public class Manager : MonoBehaviour
 
 		foreach (Vector3 vec in repulsors)
 		{
-			var toAdd1 = Instantiate(repulsorPrefab, vec, Quaternion.identity, gameObject.transform);
-			toAdd1.GetComponentInChildren<Mass>().rotationSpeed = rotationSpeed;
+			var repulsor = Instantiate(repulsorPrefab, vec, Quaternion.identity, gameObject.transform);
+			repulsor.GetComponentInChildren<Mass>().rotationSpeed = rotationSpeed;
 		}
 	}
 
@@ -668,7 +668,7 @@ public class Manager : MonoBehaviour
 	{
 		// The whole seconds are compared before and after adding the step, so the tick, sound and
 		// label fire once each time a second boundary is crossed.
-		double timeFloorB = Math.Truncate(timerTime);
+		double timeFloorBefore = Math.Truncate(timerTime);
 
 		timerTime += timePassed;
 
@@ -676,7 +676,7 @@ public class Manager : MonoBehaviour
 
 		// The limit of 11 stops ticks once the countdown is past zero. The label shows 10 minus
 		// the elapsed seconds, so 3.4 s elapsed shows 7.
-		if (timeFloor != timeFloorB && timeFloor < 11)
+		if (timeFloor != timeFloorBefore && timeFloor < 11)
 		{
 			// Scales the tick animation by the simulated step relative to 0.02, so a larger step
 			// plays it proportionally faster.
@@ -825,7 +825,7 @@ public class Manager : MonoBehaviour
 				// Find the direction vector between the masses
 				Vector2 dir = pos2 - pos1;
 
-				// Calculate length of vector (i.e. the distance between mass and pa)
+				// Calculate length of vector (i.e. the distance between mass and attractor)
 				float distance = dir.magnitude;
 
 				// Newton-style pull with an unnormalised direction. Because dir still carries
@@ -876,36 +876,36 @@ public class Manager : MonoBehaviour
 
 	private void SimulateCinematics()
 	{
-		Mass limitedForcesMass = null;
-		Mass infiniteForcesMass = null;
+		Mass planet1 = null;
+		Mass planet2 = null;
 
 		// Assumes at least one non-fixed mass exists, since ElementAt(0) throws on an empty
 		// sequence. A second planet, if any, gets the second line.
-		limitedForcesMass = GetComponentsInChildren<Mass>().Where(m => !m.isFixed).ElementAt(0);
+		planet1 = GetComponentsInChildren<Mass>().Where(m => !m.isFixed).ElementAt(0);
 
 		if (GetComponentsInChildren<Mass>().Where(m => !m.isFixed).Count() > 1)
-			infiniteForcesMass = GetComponentsInChildren<Mass>().Where(m => !m.isFixed).ElementAt(1);
+			planet2 = GetComponentsInChildren<Mass>().Where(m => !m.isFixed).ElementAt(1);
 
-		float a1x = limitedForcesMass.a1x;
-		float a1y = limitedForcesMass.a1y;
+		float a1x = planet1.a1x;
+		float a1y = planet1.a1y;
 
-		float v0x = limitedForcesMass.v0x;
-		float v0y = limitedForcesMass.v0y;
+		float v0x = planet1.v0x;
+		float v0y = planet1.v0y;
 
-		float v1x = limitedForcesMass.v1x;
-		float v1y = limitedForcesMass.v1y;
+		float v1x = planet1.v1x;
+		float v1y = planet1.v1y;
 
-		float dsx = limitedForcesMass.dsx;
-		float dsy = limitedForcesMass.dsy;
+		float dsx = planet1.dsx;
+		float dsy = planet1.dsy;
 
 		int limit = 1000;
 
-		Vector3[] limitedMass1String = new Vector3[limit];
-		limitedMass1String[0] = limitedForcesMass.transform.position;
+		Vector3[] path1 = new Vector3[limit];
+		path1[0] = planet1.transform.position;
 
 		// Prediction uses twice the live step, so 1000 points cover twice as much time as 1000
 		// frames would.
-		float deltaEnvolon = Common.DeltaTime * 2;
+		float predictionStep = Common.DeltaTime * 2;
 
 		for (int i = 1; i < limit; i++)
 		{
@@ -913,7 +913,7 @@ public class Manager : MonoBehaviour
 			#region Masses
 			foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => !g.isFixed && g.isActive))
 			{
-				Vector2 pos1 = limitedMass1String[i - 1];
+				Vector2 pos1 = path1[i - 1];
 				float factor1 = mass.attractiveForceFactor;
 
 				Vector2 forceTotal = Vector2.zero;
@@ -925,13 +925,13 @@ public class Manager : MonoBehaviour
 				{
 					Vector2 pos2 = attractors.gameObject.transform.position;
 					if (attractors.isRotating)
-						pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * deltaEnvolon * i);
+						pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * predictionStep * i);
 					float factor2 = attractors.attractiveForce;
 
 					// Find the direction vector between the masses
 					Vector2 dir = pos2 - pos1;
 
-					// Calculate length of vector (i.e. the distance between mass and pa)
+					// Calculate length of vector (i.e. the distance between mass and attractor)
 					float distance = dir.magnitude;
 
 					float F = G * (factor2 * factor1) / Mathf.Pow(distance, 2);
@@ -951,41 +951,41 @@ public class Manager : MonoBehaviour
 			#endregion
 			// Constant-acceleration step: v = v0 + a·t and s = v0·t + ½·a·t². With v0 2, a 1 and t
 			// 0.04, s = 0.08 + 0.0008 = 0.0808.
-			v1x = v0x + a1x * deltaEnvolon;
-			v1y = v0y + a1y * deltaEnvolon;
+			v1x = v0x + a1x * predictionStep;
+			v1y = v0y + a1y * predictionStep;
 
-			dsx = v0x * deltaEnvolon + 0.5f * a1x * deltaEnvolon * deltaEnvolon;
-			dsy = v0y * deltaEnvolon + 0.5f * a1y * deltaEnvolon * deltaEnvolon;
+			dsx = v0x * predictionStep + 0.5f * a1x * predictionStep * predictionStep;
+			dsy = v0y * predictionStep + 0.5f * a1y * predictionStep * predictionStep;
 			#endregion
 
-			limitedMass1String[i] = limitedMass1String[i - 1] + new Vector3(dsx, dsy, 0);
+			path1[i] = path1[i - 1] + new Vector3(dsx, dsy, 0);
 
 			// Velocity is damped by the planet's inertia factor each step, matching the factor
 			// applied to the live planet.
-			v0x = v1x * limitedForcesMass.inertia;
-			v0y = v1y * limitedForcesMass.inertia;
+			v0x = v1x * planet1.inertia;
+			v0y = v1y * planet1.inertia;
 		}
 
-		lineRenderer1.SetPositions(limitedMass1String);
+		lineRenderer1.SetPositions(path1);
 
 
-		#region infiniteMass1String
-		if (infiniteForcesMass != null)
+		#region Second planet
+		if (planet2 != null)
 		{
-			a1x = infiniteForcesMass.a1x;
-			a1y = infiniteForcesMass.a1y;
+			a1x = planet2.a1x;
+			a1y = planet2.a1y;
 
-			v0x = infiniteForcesMass.v0x;
-			v0y = infiniteForcesMass.v0y;
+			v0x = planet2.v0x;
+			v0y = planet2.v0y;
 
-			v1x = infiniteForcesMass.v1x;
-			v1y = infiniteForcesMass.v1y;
+			v1x = planet2.v1x;
+			v1y = planet2.v1y;
 
-			dsx = infiniteForcesMass.dsx;
-			dsy = infiniteForcesMass.dsy;
+			dsx = planet2.dsx;
+			dsy = planet2.dsy;
 
-			Vector3[] infiniteMass1String = new Vector3[limit];
-			infiniteMass1String[0] = infiniteForcesMass.transform.position;
+			Vector3[] path2 = new Vector3[limit];
+			path2[0] = planet2.transform.position;
 
 			for (int i = 1; i < limit; i++)
 			{
@@ -993,7 +993,7 @@ public class Manager : MonoBehaviour
 				#region Masses
 				foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => !g.isFixed && g.isActive))
 				{
-					Vector2 pos1 = infiniteMass1String[i - 1];
+					Vector2 pos1 = path2[i - 1];
 					float factor1 = mass.attractiveForceFactor;
 
 					Vector2 forceTotal = Vector2.zero;
@@ -1003,13 +1003,13 @@ public class Manager : MonoBehaviour
 					{
 						Vector2 pos2 = attractors.gameObject.transform.position;
 						if (attractors.isRotating)
-							pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * deltaEnvolon * i);
+							pos2 = Common.RotateAround(pos2, Vector3.zero, Vector3.forward, rotationSpeed * predictionStep * i);
 						float factor2 = attractors.attractiveForce;
 
 						// Find the direction vector between the masses
 						Vector2 dir = pos2 - pos1;
 
-						// Calculate length of vector (i.e. the distance between mass and pa)
+						// Calculate length of vector (i.e. the distance between mass and attractor)
 						float distance = dir.magnitude;
 
 						float F = G * (factor2 * factor1) / Mathf.Pow(distance, 2);
@@ -1027,21 +1027,21 @@ public class Manager : MonoBehaviour
 					a1y = forceTotal.y;
 				}
 				#endregion
-				v1x = v0x + a1x * deltaEnvolon;
-				v1y = v0y + a1y * deltaEnvolon;
+				v1x = v0x + a1x * predictionStep;
+				v1y = v0y + a1y * predictionStep;
 
-				dsx = v0x * deltaEnvolon + 0.5f * a1x * deltaEnvolon * deltaEnvolon;
-				dsy = v0y * deltaEnvolon + 0.5f * a1y * deltaEnvolon * deltaEnvolon;
+				dsx = v0x * predictionStep + 0.5f * a1x * predictionStep * predictionStep;
+				dsy = v0y * predictionStep + 0.5f * a1y * predictionStep * predictionStep;
 				#endregion
 
-				infiniteMass1String[i] = infiniteMass1String[i - 1] + new Vector3(dsx, dsy, 0);
+				path2[i] = path2[i - 1] + new Vector3(dsx, dsy, 0);
 
-				v0x = v1x * infiniteForcesMass.inertia;
-				v0y = v1y * infiniteForcesMass.inertia;
+				v0x = v1x * planet2.inertia;
+				v0y = v1y * planet2.inertia;
 			}
 			#endregion
 
-			lineRenderer2.SetPositions(infiniteMass1String);
+			lineRenderer2.SetPositions(path2);
 		}
 	}
 }
