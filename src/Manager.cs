@@ -482,8 +482,7 @@ public class Manager : MonoBehaviour
 		foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => g.isActive && !g.isFixed))
 		{
 			// Trail visibility follows the saved preference for planets only.
-			bool trailActive = PlayerPrefsManager.GetTrail();
-			mass.GetComponentInChildren<TrailRenderer>().enabled = trailActive;
+			mass.GetComponentInChildren<TrailRenderer>().enabled = PlayerPrefsManager.GetTrail();
 		}
 
 		Invoke("Snapshot", 3);
@@ -943,8 +942,6 @@ public class Manager : MonoBehaviour
 				}
 				#endregion
 
-				float f = forceTotal.magnitude;
-
 				a1x = forceTotal.x;
 				a1y = forceTotal.y;
 			}
@@ -1020,8 +1017,6 @@ public class Manager : MonoBehaviour
 						forceTotal += force;
 					}
 					#endregion
-
-					float f = forceTotal.magnitude;
 
 					a1x = forceTotal.x;
 					a1y = forceTotal.y;
