@@ -675,7 +675,7 @@ public class Manager : MonoBehaviour
 
 		// The limit of 11 stops ticks once the countdown is past zero. The label shows 10 minus
 		// the elapsed seconds, so 3.4 s elapsed shows 7.
-		if (timeFloor != timeFloorBefore && timeFloor < 11)
+		if (timeFloor != timeFloorBefore && timeFloor < TimerStartValue + 1)
 		{
 			// Scales the tick animation by the simulated step relative to 0.02, so a larger step
 			// plays it proportionally faster.
@@ -683,12 +683,12 @@ public class Manager : MonoBehaviour
 			Timer.GetComponentInChildren<Animator>().Play("Timer");
 			audioTimer.Play();
 
-			Timer.GetComponentInChildren<Text>().text = Math.Truncate(10 - timeFloor).ToString();
+			Timer.GetComponentInChildren<Text>().text = (TimerStartValue - timeFloor).ToString();
 		}
 
 		// The level is won when the planets have survived ten simulated seconds. The levelDone
 		// check prevents a second win.
-		if (timeFloor >= 10 && !levelDone)
+		if (timeFloor >= TimerStartValue && !levelDone)
 		{
 			Win();
 		}
@@ -777,8 +777,8 @@ public class Manager : MonoBehaviour
 
 		// Half extents of the playing field: x must stay within ±15 and y within ±10, or the level
 		// is lost.
-		float width = 15;
-		float height = 10;
+		float width = Common.x;
+		float height = Common.y;
 
 		foreach (Mass mass in GetComponentsInChildren<Mass>().Where(g => g.isActive && !g.isFixed))
 		{
